@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MiViCo
+{
+    public partial class App : Application
+    {
+    }
+}
