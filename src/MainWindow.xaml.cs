@@ -318,8 +318,9 @@ public partial class MainWindow : Window
         _audioAnalysisValid = false;
         AudioTrackChoices.Clear();
 
-        // Queue-changing buttons stay disabled while awaiting ffprobe work, so the queue cannot
-        // change under the loop, which reads the count only once.
+        // Queue-changing buttons and the drop surface stay disabled while awaiting ffprobe work,
+        // so the queue cannot change under the loop, which reads the count only once.
+        QueueDropSurface.AllowDrop = false;
         AnalyzeFilesButton.IsEnabled = false;
         FilesButton.IsEnabled = false;
         FolderButton.IsEnabled = false;
@@ -387,6 +388,7 @@ public partial class MainWindow : Window
         }
         finally
         {
+            QueueDropSurface.AllowDrop = true;
             AnalyzeFilesButton.IsEnabled = true;
             FilesButton.IsEnabled = true;
             FolderButton.IsEnabled = true;
