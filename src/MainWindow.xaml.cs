@@ -505,7 +505,7 @@ public partial class MainWindow : Window
             _ => "#CCE5FF"
         };
 
-        QueueItems[index].Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
+        QueueItems[index].Background = CreateBrush(hex);
     }
 
     private void ShowFinishedPopup(bool hadErrors, long savedBytes, List<string> failedFiles)
@@ -541,7 +541,7 @@ public partial class MainWindow : Window
             _knownFiles.Add(file);
             QueueItems.Add(new VideoQueueItem(file)
             {
-                Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFB3B3"))
+                Background = CreateBrush("#FFB3B3")
             });
         }
 
