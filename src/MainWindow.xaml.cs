@@ -457,7 +457,7 @@ public partial class MainWindow : Window
     private EncodeOptions ReadOptions()
     {
         // Each fallback applies when a box has no selection, e.g. before codecs have loaded.
-        return new EncodeOptions((CodecBox.SelectedItem as string) ?? "H.264 CPU sicher", CqBox.SelectedItem is int cq ? cq : 30, PresetBox.SelectedItem as string ?? "p5", ContainerBox.SelectedItem as string ?? "mp4", Canonical(ScaleBox, "Original"), CustomWidthBox.Text, CustomHeightBox.Text, ShrinkOnlyCheck.IsChecked == true, Canonical(CropBox, "Keine"), ManualCropBox.Text, Canonical(AudioModeBox, "Kopieren"), Canonical(AudioTracksBox, "Bevorzugte Sprache"), BuildManualAudioSelection(), AudioBitrateBox.SelectedItem as string ?? "192k", Canonical(SubtitleBox, "Entfernen"), Canonical(OutputModeBox, "Neben Original"), OutputFolderText.Text, TempNetworkCheck.IsChecked == true, Lang);
+        return new EncodeOptions(CodecBox.SelectedItem as string ?? "H.264 CPU sicher", CqBox.SelectedItem is int cq ? cq : 30, PresetBox.SelectedItem as string ?? "p5", ContainerBox.SelectedItem as string ?? "mp4", Canonical(ScaleBox, "Original"), CustomWidthBox.Text, CustomHeightBox.Text, ShrinkOnlyCheck.IsChecked == true, Canonical(CropBox, "Keine"), ManualCropBox.Text, Canonical(AudioModeBox, "Kopieren"), Canonical(AudioTracksBox, "Bevorzugte Sprache"), BuildManualAudioSelection(), AudioBitrateBox.SelectedItem as string ?? "192k", Canonical(SubtitleBox, "Entfernen"), Canonical(OutputModeBox, "Neben Original"), OutputFolderText.Text, TempNetworkCheck.IsChecked == true, Lang);
     }
 
     private async void StartButton_Click(object sender, RoutedEventArgs e)
@@ -515,7 +515,7 @@ public partial class MainWindow : Window
             // The failed count, space saved and note are joined with blank lines; the log opens
             // after the box is closed.
             var msg = string.Join("\n\n", T("done_errors"), T("failed_count", ("count", failedFiles.Count)) + "\n" + T("space_saved", ("saved", PathTools.FormatMb(savedBytes))), T("done_error_note"));
-            System.Windows.MessageBox.Show(this, msg, T("done_title"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            MessageBox.Show(this, msg, T("done_title"), MessageBoxButton.OK, MessageBoxImage.Warning);
             AppLog.Open();
             // On errors only the failed files stay queued, marked red, so they can be retried; on
             // success the whole queue is cleared.
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
         }
 
         var okMsg = T("done_success") + "\n\n" + T("space_saved", ("saved", PathTools.FormatMb(savedBytes)));
-        System.Windows.MessageBox.Show(this, okMsg, T("done_title"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+        MessageBox.Show(this, okMsg, T("done_title"), MessageBoxButton.OK, MessageBoxImage.Information);
         ClearFiles();
     }
 
